@@ -377,11 +377,10 @@ namespace Belnelia.BELRELIO.AdminTool
 											identifiedItems.Add(item);
 											logEntry += string.Format("  Found {0} slices for item \"{1}\".\n", count, te.Name);
 											// Once the buffered text runs past MAX_LOG_LINES
-											// lines, it is flushed to the console and to the log.
-											// logEntry itself is not cleared, so each later flush
-											// repeats the earlier lines, and the final output
-											// repeats them again. The diagnostic buffer does
-											// restart as "Log continuing.".
+											// lines, it is flushed to the console and to the log,
+											// and the buffer restarts, so each line is written
+											// once. The diagnostic buffer restarts as
+											// "Log continuing.".
 											if (logEntry.Split('\n').Length > MAX_LOG_LINES)
 											{
 												if (silentMode == false)
@@ -391,6 +390,7 @@ namespace Belnelia.BELRELIO.AdminTool
 												diagnosticLogEntry += logEntry;
 												diagnosticLog.Info(diagnosticLogEntry);
 												diagnosticLogEntry = "Log continuing.\n";
+												logEntry = "";
 											}
 										}
 									}
@@ -503,8 +503,7 @@ namespace Belnelia.BELRELIO.AdminTool
 				standardLogEntry += string.Format("  Performed operation \"{0}\" on definition {1}.\n",
 					mergeAll ? "MergeAll" : "MergeLast", elem.Name);
 				// This is the same overflow flush as in ExecuteCommand. It works on the shared
-				// buffers passed by ref, so the line count includes text from every item processed
-				// before this one.
+				// buffers passed by ref, so the line count includes the text not yet flushed.
 				if (standardLogEntry.Split('\n').Length > MAX_LOG_LINES)
 				{
 					if (silentMode == false)
@@ -514,6 +513,7 @@ namespace Belnelia.BELRELIO.AdminTool
 					diagnosticLogEntry += standardLogEntry;
 					diagnosticLog.Info(diagnosticLogEntry);
 					diagnosticLogEntry = "Log continuing.\n";
+					standardLogEntry = "";
 				}
 			}
 			return result;
