@@ -89,7 +89,7 @@ namespace Belnelia.Enterprise.Repository
 
 		public override IRepository GetRepository(Hashtable settings, bool load)
 		{
-			return load ? new Repository(Element) : CreateEmptyRepository();
+			return new Repository(Element);
 		}
 	}
 
