@@ -47,7 +47,7 @@ namespace Belnelia.BELRELIO.AdminTool
 			string selectorSpec = "";
 			bool mergeAll = false;
 			bool mergeLast = false;
-			bool pauseString = false;
+			bool pauseAfterOperation = false;
 			bool listCollections = false;
 			bool listOnly = false;
 			bool silentMode = false;
@@ -81,7 +81,7 @@ namespace Belnelia.BELRELIO.AdminTool
 								}
 								else if (processArg == "p")
 								{
-									pauseString = true;
+									pauseAfterOperation = true;
 									validArg = true;
 								}
 								else if (processArg == "c")
@@ -225,7 +225,7 @@ namespace Belnelia.BELRELIO.AdminTool
 					"    /P  - pauses after operationto wait for user to press a key.");
 			}
 
-			if (pauseString)
+			if (pauseAfterOperation)
 			{
 				if (silentMode == false)
 				{
