@@ -477,8 +477,8 @@ namespace Belnelia.BELRELIO.AdminTool
 			// The last entry of Elements is taken as the newest slice, and its TimeBegin picks the
 			// slice to modify. This assumes Elements is ordered oldest to newest and has at least
 			// two entries, which ExecuteCommand checks before calling.
-			ITimespanElement nxtTE = elem.Elements[elem.Elements.Count<ITimespanElement>() - 1];
-			TimespanElementBuilder leftBuilder = coll.Modify(elem, nxtTE.TimeBegin) as TimespanElementBuilder;
+			ITimespanElement newestSlice = elem.Elements[elem.Elements.Count<ITimespanElement>() - 1];
+			TimespanElementBuilder leftBuilder = coll.Modify(elem, newestSlice.TimeBegin) as TimespanElementBuilder;
 			TimespanBuilder builder = leftBuilder.TimespanBuilder;
 			bool result = false;
 			if (mergeAll)
