@@ -371,7 +371,7 @@ namespace Belnelia.BELRELIO.AdminTool
 									{
 										// A null Elements is counted as zero slices. Only items
 										// with two or more slices have anything to merge.
-										int count = te.Elements == null ? 0 : te.Elements.Count<ITimespanElement>();
+										int count = te.Elements == null ? 0 : te.Elements.Count();
 										if (count > 1)
 										{
 											identifiedItems.Add(item);
@@ -477,7 +477,7 @@ namespace Belnelia.BELRELIO.AdminTool
 			// The last entry of Elements is taken as the newest slice, and its TimeBegin picks the
 			// slice to modify. This assumes Elements is ordered oldest to newest and has at least
 			// two entries, which ExecuteCommand checks before calling.
-			ITimespanElement newestSlice = elem.Elements[elem.Elements.Count<ITimespanElement>() - 1];
+			ITimespanElement newestSlice = elem.Elements[elem.Elements.Count() - 1];
 			TimespanElementBuilder leftBuilder = coll.Modify(elem, newestSlice.TimeBegin) as TimespanElementBuilder;
 			TimespanBuilder builder = leftBuilder.TimespanBuilder;
 			bool result = false;
@@ -597,7 +597,7 @@ namespace Belnelia.BELRELIO.AdminTool
 							GetConfigurationParameterValue("TimesliceMode");
 						// A parameter missing or of a different type leaves the default mode in
 						// place.
-						if (rawTimesliceMode is Belnelia.Enterprise.Repository.TimesliceMode)
+						if (rawTimesliceMode is TimesliceMode)
 						{
 							result = (TimesliceMode)rawTimesliceMode;
 						}
